@@ -66,9 +66,9 @@ internal static class DlaaState
         // declines it.
         Prepared.Remove(shaderSlot);
         var backend = TemporalAa.Selected;
-        // FXAA is not a temporal backend here, so it declines the slot, and so does a missing
+        // With no temporal backend selected the slot is declined, and so it is for a missing
         // shader.
-        if (backend == TemporalBackend.Fxaa || !ShadersAvailable())
+        if (backend == TemporalBackend.None || !ShadersAvailable())
         {
             return false;
         }

@@ -16,7 +16,7 @@ namespace KSA.Mods.NewAA
 {
   // Enables the device features the FSR runtime may use, through a Harmony prefix on the
   // engine's device creation.
-  internal static class FsrDeviceFeatures
+  internal static partial class FsrDeviceFeatures
   {
     private const string HarmonyId = "ksa.mod.newaa.fsrdevice";
 

@@ -70,7 +70,7 @@ internal static class FsrNative
     /// Load fills these from the loader's exports. Before Load they are null function pointers, so
     /// no call may come first.
     /// </summary>
-    private static unsafe delegate* unmanaged[Cdecl]<nint*, FfxApiHeader*, void*, uint> _createContext;
+    internal static unsafe delegate* unmanaged[Cdecl]<nint*, FfxApiHeader*, void*, uint> _createContext;
     internal static unsafe delegate* unmanaged[Cdecl]<nint*, void*, uint> _destroyContext;
     internal static unsafe delegate* unmanaged[Cdecl]<nint*, FfxApiHeader*, uint> _query;
     internal static unsafe delegate* unmanaged[Cdecl]<nint*, FfxApiHeader*, uint> _dispatch;

@@ -35,7 +35,7 @@ public sealed class FxaaRenderer : IDisposable
         // FxaaRenderer.
         Extent = offscreenTarget.Extent;
 
-        _sceneLdrTarget = AaPasses.CreateTarget(renderer, $"{name} Scene LDR", Extent, VkFormat.R8G8B8A8_UNORM);
+        _sceneLdrTarget = AaPasses.CreateTarget(renderer, $"{name} Scene LDR", Extent, VkFormat.R8G8B8A8Unorm);
 
         _sceneLdrComposite = AaPasses.CreatePass(renderer, _sceneLdrTarget, compositeShaders, 1, frameCount,
             pointSampler, compositePushConstantRange, screenSize: false);

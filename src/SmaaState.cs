@@ -139,3 +139,16 @@ internal static class SmaaState
         _sharedReady = true;
     }
 }
+
+// The SMAA entry in the game's AntiAliasing setting.
+public static class SmaaAntiAliasing
+{
+    /// <summary>
+    /// Cast into the game's enum and compared by equality, so it must differ from the game's own
+    /// values and from SSAA's 10 and 11.
+    /// </summary>
+    public const int EnumValue = 6;
+    public const string Label = "SMAA";
+
+    public static readonly GameSettings.AntiAliasing Method = (GameSettings.AntiAliasing)EnumValue;
+}

@@ -54,7 +54,7 @@ public sealed class SsaaRenderer : IDisposable
             hdr ? VkFormat.R16G16B16A16Sfloat : VkFormat.R8G8B8A8Unorm);
 
         _composite = AaPasses.CreatePass(renderer, _sceneTarget, compositeShaders, 1,
-            frameCount, pointSampler, compositeRange, writeToScreen: false);
+            frameCount, pointSampler, compositeRange, screenSize: false);
         _composite.AddImage(offscreenTarget.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
         _composite.Build();
 
@@ -63,7 +63,7 @@ public sealed class SsaaRenderer : IDisposable
             StageFlags = VkShaderStageFlags.Fragment, Offset = ByteSize.Zero, Size = ByteSize.Of<SsaaResolveData>()
         };
         _resolve = AaPasses.CreatePass(renderer, finalPassInfo, resolveShaders, 1,
-            frameCount, pointSampler, resolveRange, writeToScreen: true);
+            frameCount, pointSampler, resolveRange, screenSize: true);
         _resolve.AddImage(_sceneTarget.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
         _resolve.Build();
     }

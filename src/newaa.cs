@@ -72,30 +72,30 @@ namespace KSA.Mods.NewAA
       VkSampler pointSampler)
     {
       _extent = extent;
-      _starTarget = AaPasses.CreateTarget(renderer, name + " Stars", extent, VkFormat.R16G16B16A16SFloat);
-      _sumTarget = AaPasses.CreateTarget(renderer, name + " Scene With Stars", extent, VkFormat.R16G16B16A16SFloat);
-      _sumLdrTarget = AaPasses.CreateTarget(renderer, name + " Scene With Stars Tonemapped", extent, VkFormat.R16G16B16A16SFloat);
-      _sceneTonemappedTarget = AaPasses.CreateTarget(renderer, name + " Scene Tonemapped", extent, VkFormat.R16G16B16A16SFloat);
+      _starTarget = AaPasses.CreateTarget(renderer, name + " Stars", extent, VkFormat.R16G16B16A16Sfloat);
+      _sumTarget = AaPasses.CreateTarget(renderer, name + " Scene With Stars", extent, VkFormat.R16G16B16A16Sfloat);
+      _sumLdrTarget = AaPasses.CreateTarget(renderer, name + " Scene With Stars Tonemapped", extent, VkFormat.R16G16B16A16Sfloat);
+      _sceneTonemappedTarget = AaPasses.CreateTarget(renderer, name + " Scene Tonemapped", extent, VkFormat.R16G16B16A16Sfloat);
 
       var vert = ModLibrary.Get<ShaderReference>("TaaVert");
       _add = AaPasses.CreatePass(renderer, _sumTarget, new[] { vert, ModLibrary.Get<ShaderReference>("DlaaStarAddFrag") },
-        2, frameCount, pointSampler, AaPasses.PushRange(VkShaderStageFlags.Fragment), withDepth: true);
+        2, frameCount, pointSampler, AaPasses.PushRange(VkShaderStageFlags.Fragment), screenSize: true);
       _add.AddImage(sceneHdrView, VkImageLayout.ShaderReadOnlyOptimal);
       _add.AddImage(_starTarget.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
       _add.Build();
 
       _tonemap = AaPasses.CreatePass(renderer, _sumLdrTarget, compositeShaders, 1, frameCount,
-        pointSampler, compositeRange, withDepth: false);
+        pointSampler, compositeRange, screenSize: false);
       _tonemap.AddImage(_sumTarget.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
       _tonemap.Build();
 
       _tonemapScene = AaPasses.CreatePass(renderer, _sceneTonemappedTarget, compositeShaders, 1, frameCount,
-        pointSampler, compositeRange, withDepth: false);
+        pointSampler, compositeRange, screenSize: false);
       _tonemapScene.AddImage(sceneHdrView, VkImageLayout.ShaderReadOnlyOptimal);
       _tonemapScene.Build();
 
       _delta = AaPasses.CreatePass(renderer, deltaTarget, new[] { vert, ModLibrary.Get<ShaderReference>("DlaaStarDeltaFrag") },
-        2, frameCount, pointSampler, AaPasses.PushRange(VkShaderStageFlags.Fragment), withDepth: true);
+        2, frameCount, pointSampler, AaPasses.PushRange(VkShaderStageFlags.Fragment), screenSize: true);
       _delta.AddImage(_sumLdrTarget.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
       _delta.AddImage(_sceneTonemappedTarget.ColorImage.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
       _delta.Build();

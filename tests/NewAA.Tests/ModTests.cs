@@ -1,0 +1,124 @@
+// Boots the game stand-in once with the mod loaded the way the mod loader does it; Harmony patches
+// are process-wide, so every test shares the one game and switches the selected method.
+using System.Reflection;
+using Brutal.Logging;
+using Brutal.VulkanApi;
+using KSA;
+using StarMap.API;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class GameFixture
+{
+    public Program Game { get; }
+
+    public GameFixture()
+    {
+        var modAssembly = typeof(KSA.Mods.NewAA.FxaaMod).Assembly;
+        var mod = Activator.CreateInstance(modAssembly.GetTypes().Single(t => t.GetCustomAttribute<StarMapModAttribute>() != null));
+        Invoke<StarMapBeforeMainAttribute>(mod);
+        var gpu = new PhysicalDevice();
+        gpu.AvailableExtensions.Add("VK_NVX_image_view_handle");
+        gpu.AvailableExtensions.Add("VK_KHR_push_descriptor");
+        var folder = Path.GetDirectoryName(modAssembly.Location);
+        Game = Program.Boot(folder, gpu);
+        Invoke<StarMapImmediateLoadAttribute>(mod, new Mod("NewAA", folder));
+    }
+
+    private static void Invoke<T>(object mod, params object[] args) where T : Attribute =>
+        mod.GetType().GetMethods().Single(m => m.GetCustomAttribute<T>() != null).Invoke(mod, args);
+
+    /// <summary>Selects the method by its label and returns the lines of the third frame.</summary>
+    public List<string> Frame(string label)
+    {
+        var names = EnumCollections.AntiAliasingMethods;
+        GameSettings.Current.AntiAliasingMethod = GameSettings.GetAvailableAntiAliasingMethods().ToArray().Single(m => names.NameOf((int)m) == label);
+        Game.RunFrame();
+        Game.RunFrame();
+        return Game.RunFrame();
+    }
+}
+
+public class ModTests(GameFixture fixture) : IClassFixture<GameFixture>
+{
+    [Fact]
+    public void Mod_methods_are_offered_by_name()
+    {
+        var names = EnumCollections.AntiAliasingMethods;
+        var offered = GameSettings.GetAvailableAntiAliasingMethods().ToArray().Select(m => names.NameOf((int)m)).ToList();
+        Assert.Equal(["None", "Cmaa2", "Msaa2x", "Msaa4x", "Msaa8x", "FXAA", "SMAA", "TAA", "DLAA", "SSAA 2x", "SSAA 4x"], offered);
+        Assert.Equal("TAA", names.NameOf(7));
+    }
+
+    [Fact]
+    public void Device_gets_the_DLAA_extensions_the_GPU_has()
+    {
+        var enabled = Program.GetRenderer().Device.EnabledExtensions;
+        Assert.Contains("VK_NVX_image_view_handle", enabled);
+        Assert.Contains("VK_KHR_push_descriptor", enabled);
+        Assert.DoesNotContain("VK_NVX_binary_import", enabled);
+        Assert.Contains("VK_KHR_swapchain", enabled);
+    }
+
+    [Fact]
+    public void Fxaa_replaces_the_engine_blit()
+    {
+        var lines = fixture.Frame("FXAA");
+        Assert.Contains("pass ScreenspaceVert+FxaaFrag -> Swapchain 1280x720 push FxaaData", lines);
+        Assert.DoesNotContain(lines, l => l.StartsWith("engine"));
+    }
+
+    [Fact]
+    public void Smaa_runs_edges_weights_then_blend()
+    {
+        var lines = fixture.Frame("SMAA");
+        var edges = lines.FindIndex(l => l.Contains("SmaaEdgeFrag"));
+        var weights = lines.FindIndex(l => l.Contains("SmaaWeightsFrag"));
+        var blend = lines.FindIndex(l => l.Contains("-> Swapchain"));
+        Assert.True(edges >= 0 && edges < weights && weights < blend, string.Join('\n', lines));
+        Assert.Contains("SmaaBlend", lines[blend]);
+    }
+
+    [Fact]
+    public void Ssaa_renders_larger_and_resolves_to_the_window()
+    {
+        var lines = fixture.Frame("SSAA 2x");
+        Assert.Equal("scene 1810x1018", lines[0]);
+        Assert.Contains("pass TaaVert+SsaaResolveFrag -> Swapchain 1280x720 push SsaaResolveData", lines);
+
+        // Leaving SSAA gives the scene its window size back.
+        Assert.Equal("scene 1280x720", fixture.Frame("FXAA")[0]);
+    }
+
+    [Fact]
+    public void Taa_resolves_with_history_and_draws_stars_after_it()
+    {
+        var lines = fixture.Frame("TAA");
+        var resolve = lines.IndexOf("pass TaaVert+TaaResolveFrag -> DLAA Viewport 0 TAA Output 1280x720 push TaaData");
+        Assert.True(resolve >= 0, string.Join('\n', lines));
+        Assert.Contains("pass TaaVert+TaaResolveFrag -> DLAA Viewport 0 TAA History 1280x720 push TaaData", lines);
+        Assert.True(lines.IndexOf("push DlaaStarPush to Vertex") > resolve);
+        Assert.DoesNotContain("draw 4 vertices x 1000 instances", lines);
+        Assert.EndsWith("DlaaLineCombineFrag -> Swapchain 1280x720 push FxaaData", lines.Last(l => l.StartsWith("pass")));
+    }
+
+    [Fact]
+    public void Dlaa_without_an_RTX_GPU_falls_back_and_says_so()
+    {
+        var lines = fixture.Frame("DLAA");
+        Assert.Contains("engine composite 8 -> Swapchain 1280x720", lines);
+        Assert.DoesNotContain(lines, l => l.StartsWith("pass"));
+        Assert.Equal(1, DefaultCategory.Log.Lines.Count(l => l == "GPU incompatible with DLAA using no anti aliasing"));
+        Assert.Contains(DefaultCategory.Log.Lines, l => l.StartsWith("DLAA check: nvidia-smi not available"));
+    }
+
+    [Fact]
+    public void Engine_methods_keep_the_engine_passes()
+    {
+        var lines = fixture.Frame("Cmaa2");
+        Assert.Contains("engine Cmaa2 prepare", lines);
+        Assert.Contains("engine composite Cmaa2 -> Swapchain 1280x720", lines);
+        Assert.DoesNotContain(lines, l => l.StartsWith("pass"));
+    }
+}
