@@ -92,14 +92,17 @@ public class ModTests(GameFixture fixture) : IClassFixture<GameFixture>
     }
 
     [Fact]
-    public void Taa_resolves_with_history_and_draws_stars_after_it()
+    public void Taa_resolves_with_history_and_draws_the_overlays_after_it()
     {
         var lines = fixture.Frame("TAA");
         var resolve = lines.IndexOf("pass TaaVert+TaaResolveFrag -> DLAA Viewport 0 TAA Output 1280x720 push TaaData");
         Assert.True(resolve >= 0, string.Join('\n', lines));
         Assert.Contains("pass TaaVert+TaaResolveFrag -> DLAA Viewport 0 TAA History 1280x720 push TaaData", lines);
         Assert.True(lines.IndexOf("push DlaaStarPush to Vertex") > resolve);
-        Assert.DoesNotContain("draw 4 vertices x 1000 instances", lines);
+        // The game's star, celestial-body and orbit-line draws are replaced by the mod's overlays.
+        Assert.DoesNotContain(lines, l => l is "draw 4 vertices x 1000 instances" or "draw 4 vertices x 8 instances" or "draw 64 vertices x 1 instances");
+        Assert.Contains("draw 10 vertices x 8 instances", lines);
+        Assert.True(lines.IndexOf("push DlaaLinePush to Vertex, Fragment") > resolve);
         Assert.EndsWith("DlaaLineCombineFrag -> Swapchain 1280x720 push FxaaData", lines.Last(l => l.StartsWith("pass")));
     }
 
