@@ -85,13 +85,7 @@ internal static class DlaaDeviceExtensions
     {
         try
         {
-            var target = AccessTools.Method(typeof(PhysicalDeviceExtensions), "CreateDevice", new[]
-            {
-                typeof(PhysicalDevice),
-                typeof(VkPhysicalDeviceFeatures2).MakeByRefType(),
-                typeof(ReadOnlySpan<VkDeviceQueueCreateInfo>),
-                typeof(HashSet<string>),
-            });
+            var target = FsrDeviceFeatures.CreateDeviceMethod();
             if (target == null)
             {
                 Console.Error.WriteLine("[DLAA] Core.PhysicalDeviceExtensions.CreateDevice not found. DLAA may lack its device extensions.");

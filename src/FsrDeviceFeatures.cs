@@ -70,15 +70,7 @@ namespace KSA.Mods.NewAA
         return;
       try
       {
-        // The overload is matched by its exact parameter types; the features argument is passed by
-        // reference, hence MakeByRefType.
-        var target = AccessTools.Method(typeof(PhysicalDeviceExtensions), "CreateDevice", new[]
-        {
-          typeof(PhysicalDevice),
-          typeof(VkPhysicalDeviceFeatures2).MakeByRefType(),
-          typeof(ReadOnlySpan<VkDeviceQueueCreateInfo>),
-          typeof(HashSet<string>),
-        });
+        var target = CreateDeviceMethod();
         if (target == null)
         {
           Console.Error.WriteLine("[FSR] Core.PhysicalDeviceExtensions.CreateDevice not found. FSR may use features the device lacks.");
@@ -91,6 +83,20 @@ namespace KSA.Mods.NewAA
       {
         Console.Error.WriteLine("[FSR] Could not patch device creation: " + ex.Message);
       }
+    }
+
+    // The engine's device creation, which the FSR features and the DLAA extensions both hook.
+    internal static System.Reflection.MethodInfo CreateDeviceMethod()
+    {
+      // The overload is matched by its exact parameter types; the features argument is passed by
+      // reference, hence MakeByRefType.
+      return AccessTools.Method(typeof(PhysicalDeviceExtensions), "CreateDevice", new[]
+      {
+        typeof(PhysicalDevice),
+        typeof(VkPhysicalDeviceFeatures2).MakeByRefType(),
+        typeof(ReadOnlySpan<VkDeviceQueueCreateInfo>),
+        typeof(HashSet<string>),
+      });
     }
 
     /// <summary>

@@ -132,7 +132,7 @@ internal static class TaaResolvePass
 
     public static TaaData Data(VkExtent2D extent, float jitterX, float jitterY, bool reset) => new()
     {
-        RtMetrics = new float4(extent.Width, extent.Height, 1f / extent.Width, 1f / extent.Height),
+        RtMetrics = AaPasses.PushFor(extent).RtMetrics,
         Params = new float4(jitterX, jitterY, reset ? 0f : HistoryWeight, 0f),
     };
 }
