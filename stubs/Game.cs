@@ -4,6 +4,7 @@
 // frame asked of the command buffer; there is no window and no GPU.
 using System.Runtime.CompilerServices;
 using Brutal;
+using Brutal.Logging;
 using Brutal.Numerics;
 using Brutal.VulkanApi;
 using Brutal.VulkanApi.Abstractions;
@@ -282,8 +283,8 @@ namespace KSA
             var features = new VkPhysicalDeviceFeatures2 { SType = 1000059000, Next = &vulkan11 };
             ReadOnlySpan<VkDeviceQueueCreateInfo> queues = [new VkDeviceQueueCreateInfo { QueueFamilyIndex = 0, QueueCount = 1 }];
             var extensions = new HashSet<string> { "VK_KHR_swapchain" };
-            physical.AvailableExtensions.Add("VK_KHR_swapchain");
             _renderer.Device = physical.CreateDevice(ref features, queues, extensions);
+            DefaultCategory.Log.Info("Vulkan device created with extensions: " + string.Join(" ", _renderer.Device.EnabledExtensions.Order()));
 
             foreach (var engineShader in new[] { "ScreenspaceVert", "CompositeFrag", "StarFrag", "StaticCelestialDistanceFrag" })
                 ModLibrary.Register(engineShader, new ShaderReference(engineShader,

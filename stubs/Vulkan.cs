@@ -199,11 +199,15 @@ namespace Brutal.VulkanApi
 
     public struct VkPhysicalDeviceProperties { public VkPhysicalDeviceLimits Limits; }
 
-    /// <summary>A stand-in physical device: reports limits and the device extensions it offers.</summary>
+    /// <summary>
+    /// A stand-in physical device: reports limits and the device extensions it offers, which are
+    /// VK_KHR_swapchain and those listed (space-separated) in STUBS_GPU_EXTENSIONS.
+    /// </summary>
     public class PhysicalDevice
     {
         public VkPhysicalDevice Handle { get; } = new(Handles.Next());
-        public HashSet<string> AvailableExtensions { get; } = [];
+        public HashSet<string> AvailableExtensions { get; } =
+            ["VK_KHR_swapchain", .. (Environment.GetEnvironmentVariable("STUBS_GPU_EXTENSIONS") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)];
         public VkPhysicalDeviceProperties GetProperties() => new()
         {
             Limits = new() { MaxImageDimension2D = 16384, MaxFramebufferWidth = 16384, MaxFramebufferHeight = 16384 },

@@ -15,6 +15,12 @@ public sealed class GameFixture
 
     public GameFixture()
     {
+        // The stand-in nvidia-smi describes an RTX GPU, so DLAA reaches the stand-in NGX wrapper.
+        var stubs = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(stubs, "stubs", "nvidia-smi")))
+            stubs = Path.GetDirectoryName(stubs);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("STUBS_GPU", "NVIDIA GeForce RTX 4070, 8.9");
         var modAssembly = typeof(KSA.Mods.NewAA.FxaaMod).Assembly;
         var mod = Activator.CreateInstance(modAssembly.GetTypes().Single(t => t.GetCustomAttribute<StarMapModAttribute>() != null));
         Invoke<StarMapBeforeMainAttribute>(mod);
@@ -107,13 +113,13 @@ public class ModTests(GameFixture fixture) : IClassFixture<GameFixture>
     }
 
     [Fact]
-    public void Dlaa_without_an_RTX_GPU_falls_back_and_says_so()
+    public void Dlaa_on_an_RTX_GPU_evaluates_natively_and_composites_the_mod_passes()
     {
         var lines = fixture.Frame("DLAA");
-        Assert.Contains("engine composite 8 -> Swapchain 1280x720", lines);
-        Assert.DoesNotContain(lines, l => l.StartsWith("pass"));
-        Assert.Equal(1, DefaultCategory.Log.Lines.Count(l => l == "GPU incompatible with DLAA using no anti aliasing"));
-        Assert.Contains(DefaultCategory.Log.Lines, l => l.StartsWith("DLAA check: nvidia-smi not available"));
+        Assert.Contains("[DLAA] create 0x1, evaluate 0x1, DLAA running.", DefaultCategory.Log.Lines);
+        Assert.Contains("pass TaaVert+DlaaMotionFrag -> DLAA Viewport 0 Motion 1280x720 push DlaaMotionData", lines);
+        Assert.EndsWith("DlaaLineCombineFrag -> Swapchain 1280x720 push FxaaData", lines.Last(l => l.StartsWith("pass")));
+        Assert.DoesNotContain(lines, l => l.StartsWith("engine"));
     }
 
     [Fact]
