@@ -115,4 +115,47 @@ namespace KSA.Mods.NewAA {
         public float4 Scale;   // x = supersample factor
         public float4 Params;
     }
+
+    /// <summary>Star and distant-body sprite push constants (vertex stage).</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct DlaaStarPush {
+        public float4x4 ViewProjection;
+        public float4 Observer;     // xyz = observer in parsecs, w = half pixel angle
+        public float4 Screen;       // width, height, aspect, 0
+        public float4 SampleOffset; // xy = sub-pixel offset in pixels
+    }
+
+    /// <summary>Orbit-line push constants (vertex and fragment stages).</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct DlaaLinePush {
+        public float4x4 ViewProjection;
+        public float4 Params; // line width, width, height, near plane
+    }
+
+    /// <summary>Dense camera motion constant buffer.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct DlaaMotionData {
+        public float4x4 PrevViewProjection;
+        public float4x4 InvViewProjection;
+        public float4 RtMetrics;         // 1/width, 1/height, width, height
+        public float4 CameraTranslation; // xyz = camera move between frames, w = total camera motion
+    }
+
+    /// <summary>
+    /// A body's centre (xyz) and radius (w): Current relative to this frame's camera, Previous
+    /// relative to the previous frame's camera, the space PrevViewProjection takes.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct DlaaBodyMotion {
+        public float4 Current;
+        public float4 Previous;
+    }
+
+    /// <summary>Body motion constant buffer.</summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct DlaaBodyData {
+        public float4x4 PrevViewProjection;
+        public float4x4 InvViewProjection;
+        public DlaaBodyMotion Body;
+    }
 }

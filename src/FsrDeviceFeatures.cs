@@ -16,7 +16,7 @@ namespace KSA.Mods.NewAA
 {
   // Enables the device features the FSR runtime may use, through a Harmony prefix on the
   // engine's device creation.
-  internal static partial class FsrDeviceFeatures
+  internal static class FsrDeviceFeatures
   {
     private const string HarmonyId = "ksa.mod.newaa.fsrdevice";
 
@@ -158,5 +158,41 @@ namespace KSA.Mods.NewAA
         "shaderFloat8",
         "shaderFloat8CooperativeMatrix"),
     };
+
+    /// <summary>
+    /// Harmony prefix on CreateDevice: for each wanted struct whose extension the device offers (or
+    /// that is core), its members are turned on in the struct already chained, or a new struct is
+    /// chained with them on. Members of a struct covered by a chained core struct are left to it.
+    /// </summary>
+    private static unsafe void AddFeatures(PhysicalDevice __0, ref VkPhysicalDeviceFeatures2 __1, HashSet<string> __3)
+    {
+      foreach (var wanted in Wanted)
+      {
+        var extension = wanted.Extensions.FirstOrDefault(__0.AvailableExtensions.Contains);
+        if (wanted.Extensions.Length > 0 && extension == null)
+          continue;
+        BaseStructure* found = null, covered = null;
+        for (var link = (BaseStructure*)__1.Next; link != null; link = link->Next)
+        {
+          if (link->SType == wanted.SType) found = link;
+          if (wanted.CoveredBy != 0 && link->SType == wanted.CoveredBy) covered = link;
+        }
+        if (covered != null)
+          continue;
+        var features = (GenericFeatures*)found;
+        if (features == null)
+        {
+          features = (GenericFeatures*)System.Runtime.InteropServices.NativeMemory.AllocZeroed((nuint)sizeof(GenericFeatures));
+          features->SType = wanted.SType;
+          features->Next = __1.Next;
+          __1.Next = features;
+        }
+        uint* members = &features->Member0;
+        for (var i = 0; i < wanted.Members.Length; i++)
+          members[i] = 1;
+        if (extension != null)
+          __3.Add(extension);
+      }
+    }
   }
 }

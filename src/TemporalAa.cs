@@ -5,7 +5,6 @@ namespace KSA.Mods.NewAA;
 public static class TaaAntiAliasing
 {
     public const int EnumValue = 7;
-    public const string Label = "TAA";
     public static readonly GameSettings.AntiAliasing Method = (GameSettings.AntiAliasing)EnumValue;
     public static bool IsSelected => GameSettings.Current.AntiAliasingMethod == Method;
 }
@@ -62,14 +61,12 @@ internal static class TaaCamera
     public static float4x4 CurrentViewProjection { get; private set; } = float4x4.Identity;
     public static float4x4 PreviousViewProjection { get; private set; } = float4x4.Identity;
     public static float4x4 CurrentInverseViewProjection { get; private set; } = float4x4.Identity;
-    /// <summary>How far the camera moved since the previous frame.</summary>
-    public static float CameraMotion { get; private set; }
     public static float3 CameraTranslation { get; private set; }
     public static float TotalCameraMotion { get; private set; }
     public static float JitterPixelsX { get; private set; }
     public static float JitterPixelsY { get; private set; }
     public static int FrameNumber { get; private set; }
-    /// <summary>The frame on which history was last reset (the first frame with a camera).</summary>
+    /// <summary>The frame on which history was last reset (the first temporal frame with a camera after none).</summary>
     public static int ResetFrameNumber { get; private set; }
 
     public static void Update(Camera camera)
@@ -91,12 +88,14 @@ internal static class TaaCamera
         CurrentViewProjection = current;
         CurrentInverseViewProjection = current.Inverse();
         CameraTranslation = float3.Pack(ref translation);
-        CameraMotion = CameraTranslation.Length();
-        TotalCameraMotion += CameraMotion;
+        TotalCameraMotion += CameraTranslation.Length();
         // Halton (2, 3) over eight frames, centred on the pixel.
         JitterPixelsX = Halton(FrameNumber % 8 + 1, 2) - 0.5f;
         JitterPixelsY = Halton(FrameNumber % 8 + 1, 3) - 0.5f;
     }
+
+    /// <summary>Frames without a temporal method drop the history, so the next temporal frame resets.</summary>
+    public static void Forget() => _hasHistory = false;
 
     private static float Halton(int index, int radix)
     {
@@ -118,6 +117,8 @@ internal static class TaaCameraPrepareFramePatch
         var camera = Program.GetMainCamera();
         if (camera != null && TemporalAa.IsSelected)
             TaaCamera.Update(camera);
+        else
+            TaaCamera.Forget();
     }
 }
 

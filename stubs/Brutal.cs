@@ -44,7 +44,6 @@ namespace Brutal.Numerics
         public double X = x, Y = y, Z = z;
         public static double3 operator *(double3 v, double s) => new(v.X * s, v.Y * s, v.Z * s);
         public static double3 operator -(double3 a, double3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static double3 operator +(double3 a, double3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     }
 
     public struct int2(int x, int y) { public int X = x, Y = y; }

@@ -57,26 +57,15 @@ namespace Brutal.VulkanApi.Abstractions
     /// <summary>The engine's device wrapper: hands out handles for the objects it is asked to create.</summary>
     public unsafe class DeviceEx : Device
     {
-        public List<string> Created { get; } = [];
-
-        public VkSampler CreateSampler(ref VkSamplerCreateInfo info, object allocator = null)
-        {
-            Created.Add("sampler");
-            return new(Handles.Next());
-        }
+        public VkSampler CreateSampler(ref VkSamplerCreateInfo info, object allocator = null) => new(Handles.Next());
 
         public VkPipelineLayout CreatePipelineLayout(ReadOnlySpan<VkDescriptorSetLayout> setLayouts,
-            ReadOnlySpan<VkPushConstantRange> pushRanges)
-        {
-            Created.Add($"pipeline layout ({setLayouts.Length} sets, {pushRanges.Length} push ranges)");
-            return new(Handles.Next());
-        }
+            ReadOnlySpan<VkPushConstantRange> pushRanges) => new(Handles.Next());
 
         public VkPipeline CreateGraphicsPipeline(VkPipelineCache cache, VkGraphicsPipelineCreateInfo info)
         {
             if (info.Layout.VkHandle == 0 || info.StageCount == 0)
                 throw new InvalidOperationException("pipeline without layout or stages");
-            Created.Add($"graphics pipeline ({info.StageCount} stages)");
             return new(Handles.Next());
         }
     }
@@ -85,7 +74,7 @@ namespace Brutal.VulkanApi.Abstractions
     {
         public static class Sampler
         {
-            public static VkSamplerCreateInfo SamplerLinearClamped => new() { MagFilter = 1, MinFilter = 1, AddressMode = 2 };
+            public static VkSamplerCreateInfo SamplerLinearClamped => new();
         }
     }
 
@@ -136,7 +125,7 @@ namespace Brutal.VulkanApi.Abstractions
     {
         public int ElementCount { get; set; }
         public VkBuffer VkBuffer { get; } = new(Handles.Next());
-        public ByteSize64 Offset { get; set; }
+        public ByteSize64 Offset { get; }
         public ByteSize64 Range => new((ulong)ElementCount * 16);
         public void Clear() => ElementCount = 0;
     }
@@ -155,24 +144,24 @@ namespace Core
     public unsafe class Renderer : KSADeviceContextEx
     {
         public int MaxFramesInFlight { get; } = 2;
-        public VkExtent2D SwapchainExtent { get; set; } = new(1280, 720);
+        public VkExtent2D SwapchainExtent { get; } = new(1280, 720);
         /// <summary>When set, the engine renders its offscreen targets at this size instead of the swapchain's.</summary>
         public VkExtent2D? ExtentOverride { get; set; }
         public VkExtent2D Extent => ExtentOverride ?? SwapchainExtent;
         public VkPipelineDynamicStateCreateInfo* DynamicStateInfo { get; } = Alloc<VkPipelineDynamicStateCreateInfo>();
         public VkPipelineViewportStateCreateInfo* ViewportState { get; } = Alloc<VkPipelineViewportStateCreateInfo>();
-        public int RebuildCount { get; private set; }
-        public ByteSize DeviceLocalUsed { get; set; }
-        public ByteSize DeviceLocalBudget { get; set; } = new(8UL << 30);
 
+        /// <summary>Nothing is allocated here: none of an 8 GiB budget is in use.</summary>
         public bool GetDeviceLocalMemoryUsage(out ByteSize used, out ByteSize budget)
         {
-            used = DeviceLocalUsed;
-            budget = DeviceLocalBudget;
+            used = ByteSize.Zero;
+            budget = new(8UL << 30);
             return true;
         }
 
-        public void Rebuild() => RebuildCount++;
+        /// <summary>Recreates the swapchain; there is none here, but the mod's SSAA patch hooks this call.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public void Rebuild() { }
 
         private static T* Alloc<T>() where T : unmanaged =>
             (T*)System.Runtime.InteropServices.NativeMemory.AllocZeroed((nuint)sizeof(T));
@@ -187,10 +176,7 @@ namespace Core
             var missing = extensions.Where(e => !physicalDevice.AvailableExtensions.Contains(e)).ToList();
             if (missing.Count > 0)
                 throw new InvalidOperationException("device extensions not supported: " + string.Join(", ", missing));
-            var chain = new List<int>();
-            for (var next = (VkPhysicalDeviceFeatures2*)features.Next; next != null; next = (VkPhysicalDeviceFeatures2*)next->Next)
-                chain.Add(next->SType);
-            return new DeviceEx { EnabledExtensions = [.. extensions], EnabledFeatureStructs = chain };
+            return new DeviceEx { EnabledExtensions = [.. extensions] };
         }
     }
 
@@ -215,19 +201,16 @@ namespace RenderCore
         VkFormat Format { get; }
     }
 
-    public class RenderImage(string name, VkExtent2D extent, VkFormat format) : IRenderImage, IDisposable
+    public class RenderImage(VkFormat format) : IRenderImage, IDisposable
     {
-        public string Name { get; } = name;
-        public VkExtent2D Extent { get; } = extent;
         public VkImage Image { get; } = new(Handles.Next());
         public VkImageView ImageView { get; } = new(Handles.Next());
         public VkFormat Format { get; } = format;
-        public bool Disposed { get; private set; }
 
         public static RenderImage CreateColorStorage(Core.Renderer renderer, string name, VkExtent2D extent, VkFormat format) =>
-            new(name, extent, format);
+            new(format);
 
-        public void Dispose() => Disposed = true;
+        public void Dispose() { }
     }
 
     /// <summary>A colour target with an optional depth image, usable as a pass's output.</summary>
@@ -237,9 +220,9 @@ namespace RenderCore
         {
             Name = name;
             Extent = extent;
-            ColorImage = new RenderImage(name + " Color", extent, colorFormat);
+            ColorImage = new RenderImage(colorFormat);
             if (depthFormat != VkFormat.Undefined)
-                DepthImage = new RenderImage(name + " Depth", extent, depthFormat);
+                DepthImage = new RenderImage(depthFormat);
         }
 
         public string Name { get; }

@@ -19,12 +19,8 @@ namespace StarMap.API
     [AttributeUsage(AttributeTargets.Method)] public sealed class StarMapBeforeMainAttribute : Attribute;
     [AttributeUsage(AttributeTargets.Method)] public sealed class StarMapImmediateLoadAttribute : Attribute;
 
-    /// <summary>A loaded mod: its name and folder.</summary>
-    public class Mod(string name, string directory)
-    {
-        public string Name { get; } = name;
-        public string Directory { get; } = directory;
-    }
+    /// <summary>A loaded mod, as the loader hands it to the mod's entry method.</summary>
+    public class Mod;
 }
 
 namespace KSA
@@ -36,7 +32,7 @@ namespace KSA
 
         public static GameSettings Current { get; } = new();
         public AntiAliasing AntiAliasingMethod { get; set; } = AntiAliasing.Cmaa2;
-        public static bool PixelCulling { get; set; } = true;
+        public static bool PixelCulling { get; } = true;
 
         public static bool UiPixelCulling() => PixelCulling;
 
@@ -109,9 +105,9 @@ namespace KSA
     public class Camera
     {
         private ViewProjection _vp;
-        public float NearPlane { get; set; } = 0.1f;
-        public float FarPlane { get; set; } = 1e7f;
-        public float FieldOfView { get; set; } = MathF.PI / 3;
+        public float NearPlane { get; } = 0.1f;
+        public float FarPlane { get; } = 1e7f;
+        public float FieldOfView { get; } = MathF.PI / 3;
         public double3 PositionEcl { get; private set; }
 
         public Camera() => LookFrom(new double3(0, 0, 10));
@@ -139,9 +135,8 @@ namespace KSA
         public VkShaderModule? Shader { get; } = shader;
     }
 
-    public class TextureReference(string name, bool loaded)
+    public class TextureReference(bool loaded)
     {
-        public string Name { get; } = name;
         public VkImageView ImageView { get; } = new(Handles.Next());
         public bool IsLoaded() => loaded;
     }
@@ -182,7 +177,7 @@ namespace KSA
                     var bytes = File.ReadAllBytes(file);
                     var loaded = bytes.Length >= 12 && bytes.Length == 12 + (long)BitConverter.ToUInt32(bytes, 0)
                         * BitConverter.ToUInt32(bytes, 4) * BitConverter.ToUInt32(bytes, 8);
-                    Register(Path.GetFileNameWithoutExtension(file), new TextureReference(Path.GetFileNameWithoutExtension(file), loaded));
+                    Register(Path.GetFileNameWithoutExtension(file), new TextureReference(loaded));
                 }
         }
     }
@@ -191,7 +186,7 @@ namespace KSA
     {
         public static class HdrOutput
         {
-            public static bool Active { get; set; }
+            public static bool Active { get; }
         }
     }
 
@@ -215,8 +210,8 @@ namespace KSA
     public class InstancedStarTechnique : InstancedRenderTechnique<SpriteInstance>
     {
         private readonly BufferEx _instanceBuffer = new();
-        public static double3? ObserverOverrideParsecs { get; set; }
-        public float BrightnessExponent { get; set; } = 0.5f;
+        public static double3? ObserverOverrideParsecs { get; }
+        public float BrightnessExponent { get; } = 0.5f;
 
         public InstancedStarTechnique(int stars) => InstanceCount[0] = stars;
 
@@ -255,7 +250,7 @@ namespace KSA
         public static VkSampler PointClampedSampler { get; private set; }
         public static int2? CompositeViewportSizeOverride { get; set; }
         public static CompositeData TonemapData => Instance.GetCompositeData(true, CompositeOutput.Tonemapped);
-        public bool IsScreenshotCaptureActive { get; set; }
+        public bool IsScreenshotCaptureActive { get; }
         public int FrameNumber { get; private set; }
 
         public static Renderer GetRenderer() => _renderer;
@@ -505,16 +500,16 @@ namespace Planet.Render.Core
 namespace KSA
 {
     /// <summary>A celestial body: its ecliptic position and radius.</summary>
-    public class Celestial(string name, Brutal.Numerics.double3 positionEcl, double radius)
+    public class Celestial(Brutal.Numerics.double3 positionEcl, double radius)
     {
-        public string Name { get; } = name;
-        public Brutal.Numerics.double3 PositionEcl { get; set; } = positionEcl;
+        public Brutal.Numerics.double3 PositionEcl { get; } = positionEcl;
         public double Radius { get; } = radius;
     }
 
     public static class Universe
     {
-        public static List<Celestial> Celestials { get; } = [new("Sun", new(0, 0, -1e9), 7e8), new("Earth", new(0, 0, -1e7), 6.4e6)];
+        /// <summary>A star and a planet.</summary>
+        public static List<Celestial> Celestials { get; } = [new(new(0, 0, -1e9), 7e8), new(new(0, 0, -1e7), 6.4e6)];
     }
 }
 
@@ -523,6 +518,6 @@ namespace KSA
     public static class Constants
     {
         /// <summary>The game's documents folder; here under the system temp folder.</summary>
-        public static string DocumentsFolderPath { get; set; } = Path.Combine(Path.GetTempPath(), "ksa-documents");
+        public static string DocumentsFolderPath { get; } = Path.Combine(Path.GetTempPath(), "ksa-documents");
     }
 }

@@ -34,26 +34,26 @@ namespace Brutal.VulkanApi
 
     public enum VkImageLayout
     {
-        Undefined = 0, ColorAttachmentOptimal = 2, DepthStencilAttachmentOptimal = 3,
+        ColorAttachmentOptimal = 2, DepthStencilAttachmentOptimal = 3,
         DepthStencilReadOnlyOptimal = 4, ShaderReadOnlyOptimal = 5, General = 1,
     }
 
-    [Flags] public enum VkShaderStageFlags { Vertex = 1, Fragment = 16, Compute = 32 }
-    public enum VkPipelineBindPoint { Graphics = 0, Compute = 1 }
-    public enum VkBlendFactor { Zero = 0, One = 1, SrcAlpha = 6, OneMinusSrcAlpha = 7 }
+    [Flags] public enum VkShaderStageFlags { Vertex = 1, Fragment = 16 }
+    public enum VkPipelineBindPoint { Graphics = 0 }
+    public enum VkBlendFactor { One = 1, SrcAlpha = 6, OneMinusSrcAlpha = 7 }
     public enum VkBlendOp { Add = 0 }
     [Flags] public enum VkColorComponentFlags { R = 1, G = 2, B = 4, A = 8 }
-    public enum VkVertexInputRate { Vertex = 0, Instance = 1 }
-    public enum VkPrimitiveTopology { TriangleList = 3, TriangleStrip = 4, TriangleFan = 5 }
+    public enum VkVertexInputRate { Instance = 1 }
+    public enum VkPrimitiveTopology { TriangleStrip = 4, TriangleFan = 5 }
     [Flags] public enum VkSampleCountFlags { Count1 = 1 }
-    [Flags] public enum VkCullModeFlags { None = 0, Back = 2 }
-    public enum VkFrontFace { CounterClockwise = 0, Clockwise = 1 }
+    [Flags] public enum VkCullModeFlags { None = 0 }
+    public enum VkFrontFace { Clockwise = 1 }
     public enum VkPolygonMode { Fill = 0 }
     [Flags] public enum VkResolveModeFlags { None = 0 }
-    public enum VkAttachmentLoadOp { Load = 0, Clear = 1, DontCare = 2 }
-    public enum VkAttachmentStoreOp { Store = 0, DontCare = 1 }
-    [Flags] public enum VkPipelineStageFlags2 : ulong { None = 0, VertexInputBit = 4, HostBit = 0x4000 }
-    [Flags] public enum VkAccessFlags2 : ulong { None = 0, VertexAttributeReadBit = 4, HostWriteBit = 0x4000 }
+    public enum VkAttachmentLoadOp { Load = 0, Clear = 1 }
+    public enum VkAttachmentStoreOp { Store = 0 }
+    [Flags] public enum VkPipelineStageFlags2 : ulong { VertexInputBit = 4, HostBit = 0x4000 }
+    [Flags] public enum VkAccessFlags2 : ulong { VertexAttributeReadBit = 4, HostWriteBit = 0x4000 }
 
     public struct VkBool32(bool value)
     {
@@ -68,8 +68,7 @@ namespace Brutal.VulkanApi
         public override string ToString() => $"{Width}x{Height}";
     }
 
-    public struct VkOffset2D { public int X, Y; }
-    public struct VkRect2D { public VkOffset2D Offset; public VkExtent2D Extent; }
+    public struct VkRect2D { public VkExtent2D Extent; }
 
     public struct VkPushConstantRange
     {
@@ -119,9 +118,9 @@ namespace Brutal.VulkanApi
         public VkVertexInputAttributeDescription* VertexAttributeDescriptions;
     }
 
-    public struct VkPipelineDynamicStateCreateInfo { public int DynamicStateCount; }
-    public struct VkPipelineViewportStateCreateInfo { public int ViewportCount, ScissorCount; }
-    public struct VkPipelineDepthStencilStateCreateInfo { public VkBool32 DepthTestEnable, DepthWriteEnable; }
+    public struct VkPipelineDynamicStateCreateInfo;
+    public struct VkPipelineViewportStateCreateInfo;
+    public struct VkPipelineDepthStencilStateCreateInfo { public VkBool32 DepthTestEnable; }
 
     public unsafe struct VkPipelineRenderingCreateInfo
     {
@@ -178,11 +177,11 @@ namespace Brutal.VulkanApi
 
     public struct VkImageMemoryBarrier2
     {
-        public VkImageLayout OldLayout, NewLayout;
+        public VkImageLayout NewLayout;
         public VkImage Image;
     }
 
-    public struct VkSamplerCreateInfo { public int MagFilter, MinFilter, AddressMode; }
+    public struct VkSamplerCreateInfo;
 
     public unsafe struct VkPhysicalDeviceFeatures2
     {
@@ -221,12 +220,11 @@ namespace Brutal.VulkanApi
         public static explicit operator VkInstance(Instance instance) => instance.Handle;
     }
 
-    /// <summary>A created logical device: the extensions and feature chain it was created with.</summary>
+    /// <summary>A created logical device: the extensions it was created with.</summary>
     public class Device
     {
         public VkDevice Handle { get; } = new(Handles.Next());
         public HashSet<string> EnabledExtensions { get; init; } = [];
-        public List<int> EnabledFeatureStructs { get; init; } = [];
     }
 
     public static unsafe class Vulkan

@@ -14,7 +14,7 @@ public static class HostProgram
         Invoke<StarMapBeforeMainAttribute>(mod);
         var modFolder = Path.GetDirectoryName(modAssembly.Location);
         var game = KSA.Program.Boot(modFolder);
-        Invoke<StarMapImmediateLoadAttribute>(mod, new Mod("NewAA", modFolder));
+        Invoke<StarMapImmediateLoadAttribute>(mod, new Mod());
 
         var offered = KSA.GameSettings.GetAvailableAntiAliasingMethods().ToArray();
         var names = KSA.EnumCollections.AntiAliasingMethods;

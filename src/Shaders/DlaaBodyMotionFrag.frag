@@ -1,7 +1,8 @@
 #version 450
 // Motion of one moving body, drawn over the camera motion. In: binding 0 = scene depth (reverse Z),
-// uv; push DlaaBodyData (Body.Current / Body.Previous = sphere centre xyz, radius w, each in its own
-// frame's camera-relative space). Pixels outside the sphere are discarded. Out: RG16F uv delta.
+// uv; push DlaaBodyData (Body.Current / Body.Previous = sphere centre xyz, radius w; Current relative
+// to this frame's camera, Previous relative to the previous frame's camera, the space
+// PrevViewProjection takes). Pixels outside the sphere are discarded. Out: RG16F uv delta.
 layout(location = 0) in vec2 uv;
 layout(location = 0) out vec2 outMotion;
 layout(set = 0, binding = 0) uniform sampler2D depthTex;

@@ -29,7 +29,7 @@ public sealed class GameFixture
         gpu.AvailableExtensions.Add("VK_KHR_push_descriptor");
         var folder = Path.GetDirectoryName(modAssembly.Location);
         Game = Program.Boot(folder, gpu);
-        Invoke<StarMapImmediateLoadAttribute>(mod, new Mod("NewAA", folder));
+        Invoke<StarMapImmediateLoadAttribute>(mod, new Mod());
     }
 
     private static void Invoke<T>(object mod, params object[] args) where T : Attribute =>
