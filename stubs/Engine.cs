@@ -169,8 +169,8 @@ namespace Core
 
     public static class PhysicalDeviceExtensions
     {
-        /// <summary>Creates the logical device with the given feature chain and extensions.</summary>
-        public static unsafe DeviceEx CreateDevice(this PhysicalDevice physicalDevice, ref VkPhysicalDeviceFeatures2 features,
+        /// <summary>Creates the logical device with the given extensions (the feature chain is not read here).</summary>
+        public static DeviceEx CreateDevice(this PhysicalDevice physicalDevice, ref VkPhysicalDeviceFeatures2 features,
             ReadOnlySpan<VkDeviceQueueCreateInfo> queues, HashSet<string> extensions)
         {
             var missing = extensions.Where(e => !physicalDevice.AvailableExtensions.Contains(e)).ToList();
