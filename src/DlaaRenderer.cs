@@ -200,8 +200,10 @@ public sealed class DlaaRenderer : System.IDisposable
       catch (System.Exception ex)
       {
         DefaultCategory.Log.Info((LogString<Information>) ("[DLAA] Orbit line overlay could not be created, orbit lines stay in the scene: " + ex.Message));
-        // Nulling all three keeps OverlayReady false and stops RenderFinalBlit from ever choosing
-        // a combine pass.
+        // Whatever was built is disposed; nulling all three keeps OverlayReady false and stops
+        // RenderFinalBlit from ever choosing a combine pass.
+        _combineDlaa?.Dispose();
+        _overlay?.Dispose();
         _overlay = null;
         _combineDlaa = null;
         _combineLdr = null;

@@ -143,6 +143,8 @@ public sealed partial class DlaaRenderer : IDisposable
                 DefaultCategory.Log.Info(
                     "[DLAA] Orbit line overlay could not be created, orbit lines stay in the scene: " + e.Message,
                     "DlaaRenderer", "NewAA", 0);
+                _combineDlaa?.Dispose();
+                _overlay?.Dispose();
                 _overlay = null;
                 _combineDlaa = null;
                 _combineLdr = null;

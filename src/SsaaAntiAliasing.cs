@@ -15,7 +15,7 @@ namespace KSA.Mods.NewAA;
 /// </summary>
 public static class SsaaAntiAliasing
 {
-    /// <summary>GameSettings.AntiAliasing enum value for the two times supersampling.</summary>
+    /// <summary>GameSettings.AntiAliasing enum value for the two times supersampling, kept apart from SMAA's 6.</summary>
     public const int EnumValueX2 = 10;
 
     /// <summary>GameSettings.AntiAliasing enum value for the four times supersampling.</summary>

@@ -93,7 +93,7 @@ public sealed class SsaaRenderer : IDisposable
         }
     }
 
-    /// <summary>Samples the oversized scene down to the window.</summary>
+    /// <summary>Samples the oversized scene down to the window, which must be non-zero on both axes, as it divides the scale.</summary>
     public void RenderFinalBlit(CommandBuffer commandBuffer, int frameIndex, VkExtent2D window)
     {
         // Scale holds the scene-to-window ratio and the scene size. A 3840 x 2160 scene on a 1920
