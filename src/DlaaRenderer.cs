@@ -78,8 +78,8 @@ public sealed class DlaaRenderer : System.IDisposable
   /// Start value for change-detected logging; a failed create forces evaluate to -1, so the pair
   /// (int.MinValue, int.MinValue) cannot occur and the first DLSS result is always logged.
   /// </summary>
-  private int _lastCreateResult = unchecked((int) 0x80000000);
-  private int _lastEvaluateResult = unchecked((int) 0x80000000);
+  private int _lastCreateResult = int.MinValue;
+  private int _lastEvaluateResult = int.MinValue;
   /// <summary>
   /// Packed FSR results are either a non-negative dispatch code or have all low 32 bits set, so
   /// long.MinValue is never produced and the first result is always logged.
@@ -486,7 +486,7 @@ public sealed class DlaaRenderer : System.IDisposable
       _fsrDepthPass!.Render(commandBuffer, frameIndex, AaPasses.PushFor(Extent));
       AaPasses.EndSampled(commandBuffer, _fsrDepth);
 
-      FsrRuntime.CameraPlanes(Program.GetMainCamera(), out float nearZ, out float cameraNear, out float worldScale);
+      FsrRuntime.CameraPlanes(Program.GetMainCamera(), out float cameraNear, out float cameraFar, out float fovVertical);
       dispatchError = upscaler.Dispatch(
         nativeCommandBuffer.VkHandle,
         _sceneLdrTarget.ColorImage.Image.VkHandle,
@@ -498,9 +498,9 @@ public sealed class DlaaRenderer : System.IDisposable
         jitterX,
         jitterY,
         resetRequested,
-        nearZ,
         cameraNear,
-        worldScale);
+        cameraFar,
+        fovVertical);
     }
     bool ok = contextError == 0 && dispatchError == 0;
     // Packs both codes for change detection; context 0 with dispatch 0 gives 0, and context 3 with

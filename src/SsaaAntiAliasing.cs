@@ -114,7 +114,7 @@ internal static class SsaaResolution
         // The size the offscreen target should have: the oversized size, or the window size when
         // not supersampling. For example, want null with a 1920 x 1080 swapchain gives 1920 x
         // 1080.
-        var window = want ?? renderer.SwapchainExtent;
+        var targetSize = want ?? renderer.SwapchainExtent;
         if (want == null && _applied == null)
         {
             // Not supersampling, and no size applied. Nothing to do.
@@ -126,7 +126,7 @@ internal static class SsaaResolution
         var offscreen = Program.OffscreenTarget;
         // A matching override is not enough on its own. The offscreen target must also have been
         // rebuilt at that size before the requests stop.
-        if (SameSize(renderer.ExtentOverride, want) && offscreen != null && SameSize(offscreen.Extent, window))
+        if (SameSize(renderer.ExtentOverride, want) && offscreen != null && SameSize(offscreen.Extent, targetSize))
         {
             _rebuildRequests = 0;
             return;
@@ -137,7 +137,7 @@ internal static class SsaaResolution
         if (++_rebuildRequests > 3)
         {
             // The rebuilds did not bring the sizes in line. Give up rather than guess.
-            Fail($"The game's render size did not follow the SSAA size ({Describe(window)}).");
+            Fail($"The game's render size did not follow the SSAA size ({Describe(targetSize)}).");
             return;
         }
 
