@@ -76,8 +76,7 @@ namespace KSA.Mods.NewAA
           Console.Error.WriteLine("[FSR] Core.PhysicalDeviceExtensions.CreateDevice not found. FSR may use features the device lacks.");
           return;
         }
-        // The prefix is looked up by the name AddFeatures on this class.
-        new Harmony(HarmonyId).Patch(target, prefix: new HarmonyMethod(typeof(FsrDeviceFeatures), "AddFeatures"));
+        new Harmony(HarmonyId).Patch(target, prefix: new HarmonyMethod(typeof(FsrDeviceFeatures), nameof(AddFeatures)));
       }
       catch (Exception ex)
       {

@@ -11,7 +11,7 @@ public static class FxaaAntiAliasing
 {
     public const int EnumValue = 5;
     public const string Label = "FXAA";
-    public static readonly GameSettings.AntiAliasing Method = unchecked((GameSettings.AntiAliasing)EnumValue);
+    public static readonly GameSettings.AntiAliasing Method = (GameSettings.AntiAliasing)EnumValue;
 }
 
 /// <summary>
@@ -165,12 +165,12 @@ internal static class AntiAliasingNames
         foreach (var (method, label) in new (GameSettings.AntiAliasing, string)[]
         {
             (FxaaAntiAliasing.Method, FxaaAntiAliasing.Label),
-            (SmaaAntiAliasing.Method, "SMAA"),
+            (SmaaAntiAliasing.Method, SmaaAntiAliasing.Label),
             (TaaAntiAliasing.Method, "TAA"),
-            (DlaaAntiAliasing.Method, "DLAA"),
+            (DlaaAntiAliasing.Method, DlaaAntiAliasing.Label),
             (FsrAntiAliasing.Method, FsrAntiAliasing.Label),
-            (SsaaAntiAliasing.MethodX2, "SSAA 2x"),
-            (SsaaAntiAliasing.MethodX4, "SSAA 4x"),
+            (SsaaAntiAliasing.MethodX2, SsaaAntiAliasing.LabelX2),
+            (SsaaAntiAliasing.MethodX4, SsaaAntiAliasing.LabelX4),
         })
         {
             var index = values.IndexOf(method);
