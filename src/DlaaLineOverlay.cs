@@ -9,7 +9,6 @@ using Brutal.VulkanApi.Abstractions;
 using Core;
 using KSA.Rendering;
 using Orbits;
-using static TaaResolvePass;
 
 /// <summary>Line/helper pass rendered into a separate coverage buffer after DLAA, then composited over the DLAA colour.</summary>
 public sealed class DlaaLineOverlay : IDisposable
@@ -182,14 +181,12 @@ public sealed class DlaaLineOverlay : IDisposable
         colors.Clear();
 
         // Make the coverage target readable for the tonemap pass.
-        CommandBufferEx.PipelineBarrier2(
-            commandBuffer, _lineTarget.ColorImage, ImageBarrierInfo.Presets.SampledReadC,
-            0, false, true);
+        commandBuffer.PipelineBarrier2(_lineTarget.ColorImage, ImageBarrierInfo.Presets.SampledReadC, 0, false, true);
 
         // Tonemaps the coverage into the LDR target. EndSampled leaves that target readable for
         // the composite through LineColorView.
         AaPasses.BeginCleared(commandBuffer, _lineLdrTarget);
-        _tonemap.Render<CompositeData>(commandBuffer, frameIndex, compositeData);
+        _tonemap.Render(commandBuffer, frameIndex, compositeData);
         AaPasses.EndSampled(commandBuffer, _lineLdrTarget);
         return true;
     }

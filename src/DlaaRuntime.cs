@@ -157,8 +157,8 @@ internal static class DlaaRuntime
             // Loading sits inside the try, so a plugin that cannot load is logged and disables
             // DLAA instead of throwing.
             DlaaNative.Load(pluginPath);
-            VkInstance instance = unchecked((VkInstance)renderer.Instance);
-            VkPhysicalDevice physical = unchecked((VkPhysicalDevice)renderer.PhysicalDevice);
+            VkInstance instance = (VkInstance)renderer.Instance;
+            VkPhysicalDevice physical = (VkPhysicalDevice)renderer.PhysicalDevice;
             VkDevice device = renderer.Device.Handle;
             int init = DlaaNative.NewAA_NgxInit(
                 ProjectId,

@@ -24,7 +24,7 @@ public static class FsrAntiAliasing
     /// </summary>
     public const int EnumValue = 9;
     public const string Label = "FSR Native AA";
-    public static readonly GameSettings.AntiAliasing Method = unchecked((GameSettings.AntiAliasing)EnumValue);
+    public static readonly GameSettings.AntiAliasing Method = (GameSettings.AntiAliasing)EnumValue;
 
     public static bool IsSelected => GameSettings.Current.AntiAliasingMethod == Method;
 

@@ -72,10 +72,9 @@ public sealed class SsaaRenderer : IDisposable
     public void RenderPreparePasses(CommandBuffer commandBuffer, int frameIndex, in CompositeData compositeData)
     {
         // A tonemapped output hands its gamma to the resolve shader; any other output resolves with 0.
-        var sdrEncodeGamma = compositeData.Output == CompositeOutput.Tonemapped
+        _gamma = compositeData.Output == CompositeOutput.Tonemapped
             ? compositeData.TonemapGamma > 0f ? compositeData.TonemapGamma : DefaultGamma
             : 0f;
-        _gamma = sdrEncodeGamma;
 
         var saved = Program.CompositeViewportSizeOverride;
         // The composite shader covers the oversized scene target, not the window.
